@@ -14,7 +14,6 @@ using System.Collections;
 using System.Windows.Input.StylusPlugIns;
 using System.Windows.Media.Composition;
 using System.Runtime.InteropServices;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using System.Windows.Resources;
 using Microsoft.WindowsAPICodePack.Shell;
 using System.Security.Principal;

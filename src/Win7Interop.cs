@@ -5,7 +5,6 @@ using Microsoft.WindowsAPICodePack.Shell.Taskbar;
 using System.Windows.Interop;
 using System.Drawing;
 using System.Windows.Forms;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using Microsoft.WindowsAPICodePack.Shell;
 
 namespace Winfox

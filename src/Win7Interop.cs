@@ -42,9 +42,8 @@ namespace Winfox
         {
             get
             {
-                // Windows 7 is version 6.1. The check compares major and minor separately, so a
-                // major version above 6 with minor 0 reads as false.
-                if (Environment.OSVersion.Version.Major >= 6 && Environment.OSVersion.Version.Minor >= 1)
+                // Windows 7 is version 6.1; any later major version counts whatever its minor.
+                if (Environment.OSVersion.Version.Major > 6 || (Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor >= 1))
                 {
                     return true;
                 }
@@ -221,12 +220,12 @@ namespace Winfox
 
         public void AddCustomDest(String title, String path, String arguments, String iconLocation, Int32 iconIndex, String category)
         {
+            // The item goes into the listed category of that name; a new one is listed only when none is.
             Microsoft.WindowsAPICodePack.Shell.Taskbar.CustomCategory cat =
-                new Microsoft.WindowsAPICodePack.Shell.Taskbar.CustomCategory(category);
-            // Contains may not match a new instance with the same name, in which case each call
-            // adds another category.
-            if (!jlist.CustomCategories.Contains(cat))
+                jlist.CustomCategories.Find(listed => listed.Name == category);
+            if (cat == null)
             {
+                cat = new Microsoft.WindowsAPICodePack.Shell.Taskbar.CustomCategory(category);
                 jlist.CustomCategories.Add(cat);
             }
             cat.JumpListItems.Add(
@@ -290,8 +289,7 @@ namespace Winfox
             // OwnerHandle is shared state in the taskbar class, so it must point at this window
             // before the progress bar is changed.
             Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.OwnerHandle = WinHandle;
-            // A value of exactly 100 clears the bar instead of showing it full, even when max is
-            // not 100.
+            // A value of exactly 100 clears the bar instead of showing it full.
             if (value != 100)
             {
                 Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.ProgressBar.State = Microsoft.WindowsAPICodePack.Shell.Taskbar.TaskbarButtonProgressState.Normal;
@@ -312,7 +310,8 @@ namespace Winfox
                 return;
             }
             Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.OwnerHandle = WinHandle;
-            if (value != 100)
+            // The bar clears once value reaches max.
+            if (value < max)
             {
                 Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.ProgressBar.State = Microsoft.WindowsAPICodePack.Shell.Taskbar.TaskbarButtonProgressState.Normal;
                 Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.ProgressBar.MaxValue = max;
@@ -326,10 +325,10 @@ namespace Winfox
 
         /// <summary>
         /// The cast works because the ProgressState values line up with TaskbarButtonProgressState.
-        /// This method does not set OwnerHandle, so it affects whichever window was set last.
         /// </summary>
         public void SetProgressState(Win7Interop.ProgressState progressState)
         {
+            Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.OwnerHandle = WinHandle;
             Microsoft.WindowsAPICodePack.Shell.Taskbar.Taskbar.ProgressBar.State = (Microsoft.WindowsAPICodePack.Shell.Taskbar.TaskbarButtonProgressState) progressState;
         }
 

@@ -41,7 +41,7 @@ namespace Winfox
         
         public void UpdateTabPreview(string path, Int32 tabNumber)
         {
-            UpdateTab(new object[] { path, tabNumber });
+            Application.Current.Dispatcher.Invoke(new System.Threading.WaitCallback(UpdateTab), (object)new object[] { path, tabNumber });
         }
 
         private void UpdateTab(object state)

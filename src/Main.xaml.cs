@@ -76,7 +76,11 @@ namespace Winfox
         {
             Process[] winfoxProcesses = Process.GetProcessesByName("winfox");
             if (winfoxProcesses.Length > 1)
+            {
                 Application.Current.Shutdown();
+                return;
+            }
+            SetHTTP();
 
             firefoxPath = FindFirefox();
             IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;

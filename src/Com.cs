@@ -19,19 +19,30 @@ namespace Winfox
 
         public void UpdateTabCount(Int32 count)
         {
-            Bitmap bitmap = new Bitmap(32, 40);
+            Bitmap bitmap;
             if (count > 9)
                 bitmap = new Bitmap(46, 40);
             else if (count == 0)
                 bitmap = new Bitmap(1, 1);
+            else
+                bitmap = new Bitmap(32, 40);
             Graphics g = Graphics.FromImage(bitmap);
             if( count > 0 )
-                g.DrawString(count.ToString(), new Font("Segoe UI", 26), Brushes.Black, 0, 0);
+                using (Font font = new Font("Segoe UI", 26))
+                    g.DrawString(count.ToString(), font, Brushes.Black, 0, 0);
             else
                 g.DrawRectangle(Pens.Transparent, 0, 0, 1, 1);
             g.DrawImage(bitmap, 0, 0);
-            Win7Interop.SetTakbarOverlay(_hwnd, System.Drawing.Icon.FromHandle(bitmap.GetHicon()), count.ToString());
+            g.Dispose();
+            // The taskbar keeps its own copy of the overlay, so the icon handle is freed after the call.
+            IntPtr hicon = bitmap.GetHicon();
+            Win7Interop.SetTakbarOverlay(_hwnd, System.Drawing.Icon.FromHandle(hicon), count.ToString());
+            DestroyIcon(hicon);
+            bitmap.Dispose();
         }
+
+        [System.Runtime.InteropServices.DllImport("user32")]
+        private extern static bool DestroyIcon(IntPtr hIcon);
 
         public void UpdateDownloadProgress(Int32 value, Int32 max)
         {
@@ -52,15 +63,20 @@ namespace Winfox
             Int32 tabNumber = (Int32)parameters[1];
             
             if (_tabs.Count >= tabNumber)
+            {
+                _tabs[tabNumber - 1].Close();
                 _tabs.RemoveAt(tabNumber - 1);
+            }
             
             Tab tab = new Tab();
             Bitmap bmp = new Bitmap(1, 1);
             path = path.Replace("\"", "");
             try
             {
+                // The image is copied while the stream is open, as one read from a stream needs it for its lifetime.
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
-                    bmp = System.Drawing.Image.FromStream(fs) as Bitmap;
+                using (System.Drawing.Image image = System.Drawing.Image.FromStream(fs))
+                    bmp = new Bitmap(image);
                 File.Delete(path);
             }
             catch (Exception)
@@ -78,7 +94,7 @@ namespace Winfox
             win7.OverridePreview = true;
             win7.PreviewBitmap = bmp;
             win7.Run();
-            _tabs.Add(tab);
+            _tabs.Insert(Math.Min(tabNumber - 1, _tabs.Count), tab);
         }
 
         public void SetHwnd(IntPtr hwnd)

@@ -103,6 +103,7 @@ namespace Winfox
                 }
                 catch (IOException)
                 {
+                    sql_con = null;
                     return;
                 }
             }
@@ -117,30 +118,36 @@ namespace Winfox
             if (sql_con == null)
                 return;
             sql_con.Open();
-            using (System.Data.SQLite.SQLiteTransaction transaction = sql_con.BeginTransaction())
-            using (System.Data.SQLite.SQLiteCommand command = sql_con.CreateCommand())
+            try
             {
-                string sql = "SELECT datetime(moz_historyvisits.visit_date/1000000,'unixepoch'), moz_places.url, moz_places.title FROM moz_places, moz_historyvisits WHERE moz_places.id = moz_historyvisits.place_id and moz_historyvisits.visit_type = 1 order by datetime(moz_historyvisits.visit_date/1000000,'unixepoch')";
-                command.CommandText = sql;
-                System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
-                while (reader.Read())
+                using (System.Data.SQLite.SQLiteTransaction transaction = sql_con.BeginTransaction())
+                using (System.Data.SQLite.SQLiteCommand command = sql_con.CreateCommand())
                 {
-                    DateTime currentdate = reader.GetDateTime(0);
-                    if (date.CompareTo(currentdate) >= 0)
-                        continue;
-                    date = currentdate;
-                    string url = reader.GetString(1);
-                    string title = reader.GetString(2);
-                    win7.AddToRecent(title, firefoxPath, "\"" + url + "\"", firefoxPath, 1);
+                    string sql = "SELECT datetime(moz_historyvisits.visit_date/1000000,'unixepoch'), moz_places.url, moz_places.title FROM moz_places, moz_historyvisits WHERE moz_places.id = moz_historyvisits.place_id and moz_historyvisits.visit_type = 1 order by datetime(moz_historyvisits.visit_date/1000000,'unixepoch')";
+                    command.CommandText = sql;
+                    System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
+                    while (reader.Read())
+                    {
+                        DateTime currentdate = reader.GetDateTime(0);
+                        if (date.CompareTo(currentdate) >= 0)
+                            continue;
+                        date = currentdate;
+                        string url = reader.GetString(1);
+                        string title = reader.IsDBNull(2) ? url : reader.GetString(2);
+                        win7.AddToRecent(title, firefoxPath, "\"" + url + "\"", firefoxPath, 1);
+                    }
+                    reader.Close();
+                    reader.Dispose();
+                    transaction.Commit();
                 }
-                reader.Close();
-                reader.Dispose();
-                transaction.Commit();
+                win7.CommitJumpList();
             }
-            win7.CommitJumpList();
-            sql_con.Close();
-            sql_con.Dispose();
-            File.Delete(target);
+            finally
+            {
+                sql_con.Close();
+                sql_con.Dispose();
+                File.Delete(target);
+            }
             GC.Collect();
         }
 
@@ -151,66 +158,72 @@ namespace Winfox
             if (sql_con == null)
                 return;
             sql_con.Open();
-            using (System.Data.SQLite.SQLiteTransaction transaction = sql_con.BeginTransaction())
-            using (System.Data.SQLite.SQLiteCommand command = sql_con.CreateCommand())
+            try
             {
-                string sql = "SELECT DISTINCT moz_places.visit_count, moz_places.url, moz_places.title, moz_favicons.url, moz_favicons.data FROM moz_places, moz_historyvisits, moz_favicons WHERE moz_places.id = moz_historyvisits.place_id AND moz_places.favicon_id = moz_favicons.id ORDER BY moz_places.visit_count DESC LIMIT " + win7.MaxRecent();
-                command.CommandText = sql;
-                System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
-
-                ArrayList list = new ArrayList();
-
-                while (reader.Read())
+                using (System.Data.SQLite.SQLiteTransaction transaction = sql_con.BeginTransaction())
+                using (System.Data.SQLite.SQLiteCommand command = sql_con.CreateCommand())
                 {
-                    int count = reader.GetInt32(0);
-                    string url = reader.GetString(1);
-                    string title = reader.GetString(2);
-                    string icon = reader.GetString(3);
-                    ArrayList items = new ArrayList(3);
-                    items.Add(count);
-                    items.AddRange(new string[] { url, title, icon });
-                    list.Add(items);
-                }
+                    string sql = "SELECT DISTINCT moz_places.visit_count, moz_places.url, moz_places.title, moz_favicons.url, moz_favicons.data FROM moz_places, moz_historyvisits, moz_favicons WHERE moz_places.id = moz_historyvisits.place_id AND moz_places.favicon_id = moz_favicons.id ORDER BY moz_places.visit_count DESC LIMIT " + win7.MaxRecent();
+                    command.CommandText = sql;
+                    System.Data.SQLite.SQLiteDataReader reader = command.ExecuteReader();
 
-                // here we sort
-                list.Sort(new Comparer());
+                    ArrayList list = new ArrayList();
 
-                // here we insert into the Start Menu Jump List
-                foreach (ArrayList items in list)
-                {
-                    string url = (string)items[1];
-                    string title = (string)items[2];
-                    string icon = (string)items[3];
-
-                    string temp = Path.Combine(LocalProfile(), "Cache");
-                    if (!Directory.Exists(temp))
-                        Directory.CreateDirectory(temp);
-
-                    string name = title;
-                    foreach (char c in Path.GetInvalidFileNameChars())
-                        name = name.Replace(c.ToString(), "");
-                    name = name.Replace("(", "").Replace(")", "");
-                    string iconFile = Path.Combine(temp, name);
-                    iconFile = Path.ChangeExtension(iconFile, ".ico");
-                    try
+                    while (reader.Read())
                     {
-                        System.Net.WebClient wc = new System.Net.WebClient();
-                        wc.DownloadFile(icon, iconFile);
-                        win7.AddToRecent(title, firefoxPath, url, iconFile, 0);
+                        int count = reader.GetInt32(0);
+                        string url = reader.GetString(1);
+                        string title = reader.IsDBNull(2) ? url : reader.GetString(2);
+                        string icon = reader.GetString(3);
+                        ArrayList items = new ArrayList(3);
+                        items.Add(count);
+                        items.AddRange(new string[] { url, title, icon });
+                        list.Add(items);
                     }
-                    catch (Exception)
+
+                    // here we sort
+                    list.Sort(new Comparer());
+
+                    // here we insert into the Start Menu Jump List
+                    foreach (ArrayList items in list)
                     {
+                        string url = (string)items[1];
+                        string title = (string)items[2];
+                        string icon = (string)items[3];
+
+                        string temp = Path.Combine(LocalProfile(), "Cache");
+                        if (!Directory.Exists(temp))
+                            Directory.CreateDirectory(temp);
+
+                        string name = title;
+                        foreach (char c in Path.GetInvalidFileNameChars())
+                            name = name.Replace(c.ToString(), "");
+                        name = name.Replace("(", "").Replace(")", "");
+                        string iconFile = Path.Combine(temp, name);
+                        iconFile = Path.ChangeExtension(iconFile, ".ico");
+                        try
+                        {
+                            System.Net.WebClient wc = new System.Net.WebClient();
+                            wc.DownloadFile(icon, iconFile);
+                            win7.AddToRecent(title, firefoxPath, url, iconFile, 0);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        reader.Close();
+                        reader.Dispose();
                     }
-                    reader.Close();
-                    reader.Dispose();
+                    transaction.Commit();
+                    transaction.Dispose();
                 }
-                transaction.Commit();
-                transaction.Dispose();
+                win7.CommitJumpList();
             }
-            win7.CommitJumpList();
-            sql_con.Close();
-            sql_con.Dispose();
-            File.Delete(target);
+            finally
+            {
+                sql_con.Close();
+                sql_con.Dispose();
+                File.Delete(target);
+            }
             GC.Collect();
         }
 

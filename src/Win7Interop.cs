@@ -175,14 +175,21 @@ namespace Winfox
                     height = e.Height;
                 }
 
-                // From here on, bitmap holds the scaled copy, so the drawing below works on that
-                // copy and not on the resource or PreviewBitmap.
-                bitmap = (Bitmap)bitmap.GetThumbnailImage(width, height, null, IntPtr.Zero);
+                // The scaled copy is drawn onto a bitmap of the requested size; the resource or
+                // placeholder it came from is released, PreviewBitmap is kept.
+                Bitmap thumbnail = (Bitmap)bitmap.GetThumbnailImage(width, height, null, IntPtr.Zero);
+                if (bitmap != this.PreviewBitmap)
+                    bitmap.Dispose();
+                bitmap = new Bitmap(e.Width, e.Height);
 
                 // draw transparent rectangle around it, otherwise the thumbnail has an odd aspect ratio
-                Graphics g = Graphics.FromImage(bitmap);
-                g.DrawRectangle(new Pen(Color.Transparent, e.Width), 0, 0, e.Width, e.Height);
-                g.DrawImage(bitmap, 0, 0);
+                using (Graphics g = Graphics.FromImage(bitmap))
+                using (Pen pen = new Pen(Color.Transparent, e.Width))
+                {
+                    g.DrawRectangle(pen, 0, 0, e.Width, e.Height);
+                    g.DrawImage(thumbnail, 0, 0);
+                }
+                thumbnail.Dispose();
 
                 // Any color treated as the background is turned transparent, including the area
                 // the rectangle above was drawn over.

@@ -5,6 +5,9 @@ using System.Reflection;
 using Microsoft.WindowsAPICodePack.Shell.Taskbar;
 using Xunit;
 
+// Mono's type loader can crash when two tests load Winfox's classes at once, so they run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Winfox.Tests
 {
     // Under Mono only code that names no WPF type runs, so the windows, Com and the profile

@@ -107,7 +107,7 @@ namespace Winfox
             IDictionary channelProperties = new Hashtable();
             channelProperties["portName"] = "Winfox";
             channelProperties["exclusiveAddressUse"] = false;
-            if (account != (NTAccount)null)
+            if (account != null)
                 channelProperties["authorizedGroup"] = account.Value;
             IpcChannel channel = new IpcChannel(channelProperties, null, null);
             ChannelServices.RegisterChannel(channel, false);

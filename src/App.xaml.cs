@@ -29,9 +29,9 @@ namespace Winfox
                         case "-tabcount":
                             try
                             {
-                                Com win = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
-                                if (win != null && e.Args[1] != null)
-                                    win.UpdateTabCount(Convert.ToInt32(e.Args[1]));
+                                Com com = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
+                                if (com != null && e.Args[1] != null)
+                                    com.UpdateTabCount(Convert.ToInt32(e.Args[1]));
                             }
                             catch (Exception)
                             {
@@ -46,9 +46,9 @@ namespace Winfox
                         case "-download":
                             try
                             {
-                                Com win = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
-                                if (win != null && e.Args[1] != null && e.Args[2] != null)
-                                    win.UpdateDownloadProgress(Convert.ToInt32(e.Args[1]), Convert.ToInt32(e.Args[2]));
+                                Com com = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
+                                if (com != null && e.Args[1] != null && e.Args[2] != null)
+                                    com.UpdateDownloadProgress(Convert.ToInt32(e.Args[1]), Convert.ToInt32(e.Args[2]));
                             }
                             catch (Exception)
                             {

@@ -46,8 +46,8 @@ namespace Winfox
 
         public void UpdateDownloadProgress(Int32 value, Int32 max)
         {
-            Win7Interop wnd32 = new Win7Interop(_hwnd);
-            wnd32.SetProgressValue(value, max);
+            Win7Interop win7 = new Win7Interop(_hwnd);
+            win7.SetProgressValue(value, max);
         }
         
         public void UpdateTabPreview(string path, Int32 tabNumber)

@@ -112,8 +112,8 @@ namespace Winfox
             IpcChannel channel = new IpcChannel(channelProperties, null, null);
             ChannelServices.RegisterChannel(channel, false);
             RemotingConfiguration.RegisterWellKnownServiceType(typeof(Com), "com.rem", WellKnownObjectMode.Singleton);
-            Com win = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
-            win.SetHwnd(hwnd);
+            Com com = (Com)Activator.GetObject(typeof(Com), "ipc://Winfox/com.rem");
+            com.SetHwnd(hwnd);
         }
 
         private void Window_StateChanged(object sender, EventArgs e)
